@@ -29,6 +29,8 @@ namespace MatrixSaver
         private bool usingRandomColors;
         private string? currentEasterEgg;
         private int easterEggFramesRemaining;
+        private TextEmergenceEffect? titleEffect;
+        private DW.TextFormat? titleFormat;
 
         public MatrixDXEngine(IntPtr hwnd, int width, int height)
         {
@@ -71,6 +73,16 @@ namespace MatrixSaver
             Logger.Log($"DirectX initialized: RandomColors={usingRandomColors}, Speed={settings.ScrollSpeed}, Variability={settings.Variability}");
 
             InitializeColumns();
+
+            if (settings.ShowTitle)
+            {
+                titleFormat = new DW.TextFormat(dwFactory, "Consolas", DW.FontWeight.Bold, DW.FontStyle.Normal, 32);
+                using (var cell = new DW.TextLayout(dwFactory, "M", titleFormat, float.MaxValue, float.MaxValue))
+                {
+                    titleEffect = new TextEmergenceEffect("THE MATRIX", width, height,
+                        cell.Metrics.WidthIncludingTrailingWhitespace, cell.Metrics.Height, rand);
+                }
+            }
         }
 
         /// <summary>
@@ -180,6 +192,11 @@ namespace MatrixSaver
                 easterEggFramesRemaining--;
             }
 
+            if (titleEffect != null && !titleEffect.IsComplete)
+            {
+                DrawTitle(titleEffect);
+            }
+
             renderTarget.EndDraw();
         }
 
@@ -279,6 +296,18 @@ namespace MatrixSaver
             eggFormat.Dispose();
         }
 
+        private void DrawTitle(TextEmergenceEffect effect)
+        {
+            effect.Update();
+            foreach (var item in effect.GetDrawData())
+            {
+                var brush = item.IsScanning ? highlightBrush : primaryBrush;
+                brush.Opacity = item.Opacity;
+                renderTarget.DrawText(item.Ch.ToString(), titleFormat,
+                    new SharpDX.Mathematics.Interop.RawRectangleF(item.X, item.Y, item.X + 40, item.Y + 60), brush);
+            }
+        }
+
         /// <summary>
         /// Resources are released in reverse order of dependency: brushes and formats, then the
         /// render target, then the factories.
@@ -288,6 +317,7 @@ namespace MatrixSaver
             primaryBrush?.Dispose();
             highlightBrush?.Dispose();
             textFormat?.Dispose();
+            titleFormat?.Dispose();
             renderTarget?.Dispose();
             dwFactory?.Dispose();
             d2dFactory?.Dispose();
