@@ -42,6 +42,9 @@ namespace MatrixSaver
             EasterEggsBox.IsChecked = settings.EasterEggs;
             
             // Colors
+            // The preset handler is detached while the saved preset is selected, so it doesn't
+            // overwrite the saved colours and random-colour choice with the preset's.
+            ThemePresetBox.SelectionChanged -= ThemePreset_Changed;
             ThemePresetBox.SelectedIndex = settings.ThemePreset switch
             {
                 "Blue Matrix" => 1,
@@ -51,10 +54,9 @@ namespace MatrixSaver
                 "Custom" => 5,
                 _ => 0
             };
+            ThemePresetBox.SelectionChanged += ThemePreset_Changed;
             RandomColorsBox.IsChecked = settings.RandomColors;
             
-            // Runs after SelectedIndex is set, so these previews show settings' colours as they
-            // stand once any ThemePreset_Changed call has rewritten them for the chosen preset.
             PrimaryColorPreview.Fill = new SolidColorBrush(settings.PrimaryColor);
             HighlightColorPreview.Fill = new SolidColorBrush(settings.HighlightColor);
         }
@@ -67,8 +69,6 @@ namespace MatrixSaver
         {
             // ThemePreset_Changed also fires while InitializeComponent parses the ComboBox and its
             // items, before the named fields below it exist. This guard skips those early calls.
-            // LoadSettings setting SelectedIndex can fire it too, and that call rewrites settings'
-            // colours from the preset.
             if (ThemePresetBox == null || PrimaryColorPreview == null) return;
 
             var item = ThemePresetBox.SelectedItem as ComboBoxItem;
