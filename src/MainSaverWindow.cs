@@ -60,12 +60,13 @@ namespace MatrixSaver
             {
                 // Initialize Direct2D/DirectWrite engine now that window has valid dimensions
                 IntPtr hwnd = new WindowInteropHelper(this).Handle;
-                // ActualWidth and ActualHeight are cut to whole numbers for the render target's
-                // pixel size.
+                // ActualWidth and ActualHeight are device-independent units, so they are scaled by
+                // the window's DPI and cut to whole numbers for the render target's pixel size.
+                var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
                 engine = new MatrixDXEngine(
                     hwnd,
-                    (int)this.ActualWidth,
-                    (int)this.ActualHeight
+                    (int)(this.ActualWidth * dpi.DpiScaleX),
+                    (int)(this.ActualHeight * dpi.DpiScaleY)
                 );
                 Logger.Log("MatrixDXEngine created");
 

@@ -51,9 +51,9 @@ namespace MatrixSaver
                 PresentOptions = D2D.PresentOptions.Immediately
             };
             // The render target uses the pixel size given at construction and is never resized
-            // afterwards.
+            // afterwards. At 96 DPI one drawing unit is one pixel, the unit the engine draws in.
             renderTarget = new D2D.WindowRenderTarget(d2dFactory,
-                new D2D.RenderTargetProperties(), renderTargetProperties);
+                new D2D.RenderTargetProperties { DpiX = 96, DpiY = 96 }, renderTargetProperties);
 
             // Create text format
             textFormat = new DW.TextFormat(dwFactory, "Consolas", (float)settings.FontSize)

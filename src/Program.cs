@@ -64,6 +64,9 @@ namespace MatrixSaver
                     int screenCount = System.Windows.Forms.Screen.AllScreens.Length;
                     Logger.Log($"Found {screenCount} screen(s)");
 
+                    // Screen bounds are in pixels and WPF places windows in device-independent
+                    // units, so the bounds are scaled by WPF's ratio of the two.
+                    var scale = SystemParameters.PrimaryScreenWidth / System.Windows.Forms.Screen.PrimaryScreen!.Bounds.Width;
                     foreach (var screen in System.Windows.Forms.Screen.AllScreens)
                     {
                         Logger.Log($"Creating window for screen: {screen.Bounds}");
@@ -74,10 +77,10 @@ namespace MatrixSaver
                         // Windows are made borderless, topmost and sized to each screen's bounds
                         // so the monitors are covered.
                         window.Topmost = true;
-                        window.Left = screen.Bounds.Left;
-                        window.Top = screen.Bounds.Top;
-                        window.Width = screen.Bounds.Width;
-                        window.Height = screen.Bounds.Height;
+                        window.Left = screen.Bounds.Left * scale;
+                        window.Top = screen.Bounds.Top * scale;
+                        window.Width = screen.Bounds.Width * scale;
+                        window.Height = screen.Bounds.Height * scale;
                         window.Show();
                         Logger.Log($"Window shown");
                     }
