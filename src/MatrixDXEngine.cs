@@ -125,14 +125,15 @@ namespace MatrixSaver
             if (frameCount % 30 == 0)
             {
                 var newSettings = SaverSettings.Load();
-                // Only speed, variability, random colors and the two colors count as changes;
-                // other settings such as FontSize, MirrorMode, ShowClock and EasterEggs still take
-                // effect when any one of these changes.
+                // Speed, variability, random colors, the two colors, the clock and easter eggs
+                // count as changes; FontSize and MirrorMode are only read when the engine starts.
                 bool settingsChanged = newSettings.ScrollSpeed != settings.ScrollSpeed ||
                                        newSettings.Variability != settings.Variability ||
                                        newSettings.RandomColors != settings.RandomColors ||
                                        !ColorsEqual(newSettings.PrimaryColor, settings.PrimaryColor) ||
-                                       !ColorsEqual(newSettings.HighlightColor, settings.HighlightColor);
+                                       !ColorsEqual(newSettings.HighlightColor, settings.HighlightColor) ||
+                                       newSettings.ShowClock != settings.ShowClock ||
+                                       newSettings.EasterEggs != settings.EasterEggs;
 
                 if (settingsChanged)
                 {
