@@ -113,7 +113,7 @@ namespace MatrixSaver
             {
                 // Starting heights of -1500..-1 make columns enter at different times instead of
                 // all at once.
-                columns.Add(new MatrixColumn(i * 16, rand, settings, initialY: rand.Next(-1500, 0)));
+                columns.Add(new MatrixColumn(i * 16, rand, settings, Math.Max(2000, height), initialY: rand.Next(-1500, 0)));
             }
         }
 
@@ -339,6 +339,7 @@ namespace MatrixSaver
         // Character set: half-width Katakana + Numbers + Letters
         private const string CHARS = "ｦｱｳｴｵｶｷｹｺｻｼｽｾｿﾀﾂﾃﾅﾆﾇﾈﾊﾋﾎﾏﾐﾑﾒﾓﾔﾕﾗﾘﾜ0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
         private bool isReversed;
+        private readonly int bottom;
         public SharpDX.Mathematics.Interop.RawColor4? RandomColor { get; private set; }
 
         private List<MatrixChar> characters = new();
@@ -346,9 +347,10 @@ namespace MatrixSaver
         /// <summary>
         /// Without initialY the column starts 50 to 500 pixels above the top edge.
         /// </summary>
-        public MatrixColumn(double x, Random r, SaverSettings s, int? initialY = null)
+        public MatrixColumn(double x, Random r, SaverSettings s, int bottom, int? initialY = null)
         {
             this.x = x;
+            this.bottom = bottom;
             this.rand = r;
             this.settings = s;
             this.y = initialY ?? rand.Next(-500, -50);
@@ -358,7 +360,7 @@ namespace MatrixSaver
             if (settings.MirrorMode && rand.Next(0, 10) < 2)  // 20% chance of reverse
             {
                 isReversed = true;
-                y = rand.Next(1500, 2000);
+                y = rand.Next(bottom - 500, bottom);
             }
 
             // Assign random color if enabled
@@ -450,10 +452,10 @@ namespace MatrixSaver
             {
                 characters[i].Age++;
 
-                // Y limits are fixed pixel values (-100 and 2000), not the window height.
+                // Y limits are -100 and the bottom: 2000, or the window height where that is more.
                 bool shouldRemove = isReversed ?
                     characters[i].Y < -100 :
-                    characters[i].Y > 2000;
+                    characters[i].Y > bottom;
 
                 if (characters[i].Age > TRAIL_LENGTH || shouldRemove)
                 {
@@ -463,9 +465,9 @@ namespace MatrixSaver
 
             // Respawn when column goes off-screen
             if ((isReversed && y < -100 && characters.Count == 0) ||
-                (!isReversed && y > 2000 && characters.Count == 0))
+                (!isReversed && y > bottom && characters.Count == 0))
             {
-                y = isReversed ? rand.Next(1500, 2000) : rand.Next(-500, -50);
+                y = isReversed ? rand.Next(bottom - 500, bottom) : rand.Next(-500, -50);
                 RecalculateSpeed();
             }
         }
