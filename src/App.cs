@@ -120,7 +120,7 @@ namespace MatrixSaver
                         window.Width = screen.Bounds.Width * scale;
                         window.Height = screen.Bounds.Height * scale;
                         window.Show();
-                        Logger.Log($"Window shown");
+                        Logger.Log("Window shown");
                     }
                 }
             }

@@ -21,9 +21,9 @@ namespace MatrixSaver
         private readonly Random rand = new Random();
 
         private SaverSettings settings;
-        private DW.TextFormat textFormat = null!;
-        private D2D.SolidColorBrush primaryBrush = null!;
-        private D2D.SolidColorBrush highlightBrush = null!;
+        private DW.TextFormat textFormat;
+        private D2D.SolidColorBrush primaryBrush;
+        private D2D.SolidColorBrush highlightBrush;
         private int width, height;
         private int frameCount;
         private bool usingRandomColors;
@@ -56,7 +56,7 @@ namespace MatrixSaver
                 new D2D.RenderTargetProperties { DpiX = 96, DpiY = 96 }, renderTargetProperties);
 
             // Create text format
-            textFormat = new DW.TextFormat(dwFactory, "Consolas", (float)settings.FontSize)
+            textFormat = new DW.TextFormat(dwFactory, "Consolas", settings.FontSize)
             {
                 TextAlignment = DW.TextAlignment.Leading,
                 ParagraphAlignment = DW.ParagraphAlignment.Near
@@ -220,7 +220,6 @@ namespace MatrixSaver
                 // The clamp keeps the opacity between 0 and 1 whatever the age.
                 opacity = Math.Max(0, Math.Min(1, opacity));
 
-                D2D.SolidColorBrush brush;
                 // Random-color columns make and release one brush per character each frame.
                 if (usingRandomColors && col.RandomColor != null)
                 {
@@ -235,7 +234,7 @@ namespace MatrixSaver
                 {
                     // The newest characters, ages 0 to 3, use the highlight brush; the rest use
                     // the primary color.
-                    brush = c.Age <= 3 ? highlightBrush : primaryBrush;
+                    var brush = c.Age <= 3 ? highlightBrush : primaryBrush;
                     // The shared brushes' opacity is set again before every draw, since the
                     // previous character changed it.
                     brush.Opacity = (float)opacity;

@@ -82,7 +82,7 @@ namespace MatrixSaver
                         window.Width = screen.Bounds.Width * scale;
                         window.Height = screen.Bounds.Height * scale;
                         window.Show();
-                        Logger.Log($"Window shown");
+                        Logger.Log("Window shown");
                     }
 
                     // Start WPF event loop for screensaver mode
